@@ -182,15 +182,15 @@ public sealed partial class MainWindow : Window
         double left = Math.Max(0.0, imageable.X) + Math.Max(0.0, (targetWidth - displayWidth) / 2.0);
         double top = Math.Max(0.0, imageable.Y) + Math.Max(0.0, (targetHeight - displayHeight) / 2.0);
 
-        var image = new Microsoft.UI.Xaml.Controls.Image
+        var image = new Image
         {
             Source = _bitmap,
-            Stretch = Microsoft.UI.Xaml.Media.Stretch.Fill,
+            Stretch = Stretch.Fill,
             Width = displayWidth,
             Height = displayHeight
         };
-        Microsoft.UI.Xaml.Controls.Canvas.SetLeft(image, left);
-        Microsoft.UI.Xaml.Controls.Canvas.SetTop(image, top);
+        Canvas.SetLeft(image, left);
+        Canvas.SetTop(image, top);
         root.Children.Add(image);
 
         // Clear drops the page from an earlier Paginate. Adding root to the window's canvas puts
