@@ -197,7 +197,7 @@ public sealed partial class MainWindow : Window
         // it in the visual tree before layout.
         PrintCanvas.Children.Clear();
         PrintCanvas.Children.Add(root);
-        root.Measure(new Windows.Foundation.Size(pageSize.Width, pageSize.Height));
+        root.Measure(pageSize);
         root.Arrange(new Windows.Foundation.Rect(0, 0, pageSize.Width, pageSize.Height));
         root.UpdateLayout();
 
