@@ -169,16 +169,16 @@ public sealed partial class MainWindow : Window
             Background = new SolidColorBrush(Microsoft.UI.Colors.White)
         };
 
-        int renderedWidth = Math.Max(1, _bitmap.PixelWidth);
-        int renderedHeight = Math.Max(1, _bitmap.PixelHeight);
+        int pixelWidth = Math.Max(1, _bitmap.PixelWidth);
+        int pixelHeight = Math.Max(1, _bitmap.PixelHeight);
         double targetWidth = Math.Max(1.0, imageable.Width);
         double targetHeight = Math.Max(1.0, imageable.Height);
         // The image fits inside the imageable area with its aspect ratio kept. For a 4000×3000
         // image in a 1000×700 area: scale = min(0.25, 0.2333) = 0.2333, giving 933.3×700 at
         // X+33.3, Y+0.
-        double scale = Math.Min(targetWidth / renderedWidth, targetHeight / renderedHeight);
-        double displayWidth = Math.Max(1.0, renderedWidth * scale);
-        double displayHeight = Math.Max(1.0, renderedHeight * scale);
+        double scale = Math.Min(targetWidth / pixelWidth, targetHeight / pixelHeight);
+        double displayWidth = Math.Max(1.0, pixelWidth * scale);
+        double displayHeight = Math.Max(1.0, pixelHeight * scale);
         double left = Math.Max(0.0, imageable.X) + Math.Max(0.0, (targetWidth - displayWidth) / 2.0);
         double top = Math.Max(0.0, imageable.Y) + Math.Max(0.0, (targetHeight - displayHeight) / 2.0);
 
